@@ -117,7 +117,7 @@ internal partial class Program
     // ── Inizializza grafo di filtri ───────────────────────────────────────────
 
     internal static unsafe void InitSpectralGraph(
-        string    srcArgs, string panFilter,
+        string    srcArgs, string? panFilter,
         out AVFilterGraph* outGraph,
         out AVFilterContext* outSrcCtx,
         out AVFilterContext* outSinkCtx)
@@ -211,7 +211,7 @@ internal partial class Program
     // ── Estrae frame dal buffersink → double[] luminosità media per riga ──────
 
     internal static unsafe double[] PullSpectralFrame(
-        AVFilterContext* srcCtx, AVFilterContext* sinkCtx, out int height)
+        AVFilterContext* srcCtx, AVFilterContext* sinkCtx, out int height, string? debugBmpPath = null)
     {
         av_buffersrc_add_frame_flags(srcCtx, null, 0);
 
@@ -258,6 +258,7 @@ internal partial class Program
             brightness[row] = sum / width;
         }
 
+        if (debugBmpPath != null) SaveBmp(debugBmpPath, specFrame->data[0], specFrame->linesize[0], width, height);
         av_frame_free(&specFrame);
         return brightness;
     }
