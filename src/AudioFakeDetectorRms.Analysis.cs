@@ -106,7 +106,10 @@ internal partial class Program
         AVFormatContext* fmtCtx, AVCodecContext* codecCtx, int streamIndex,
         double offsetSeconds, double segLenSeconds, AVFilterContext* srcCtx)
     {
-        double timeBase = av_q2d(fmtCtx->streams[streamIndex]->time_base);
+        // Tempi relativi all'inizio del flusso (es. ritardo dell'encoder MP3), come -ss di ffmpeg.
+        AVStream* stream = fmtCtx->streams[streamIndex];
+        double timeBase = av_q2d(stream->time_base);
+        long startPts = stream->start_time == AV_NOPTS_VALUE ? 0 : stream->start_time;
         if (offsetSeconds > 0)
             av_seek_frame(fmtCtx, -1, (long)(offsetSeconds * AV_TIME_BASE), AVSEEK_FLAG_BACKWARD);
 
@@ -129,7 +132,7 @@ internal partial class Program
 
                 while (avcodec_receive_frame(codecCtx, frame) >= 0)
                 {
-                    double t = frame->best_effort_timestamp * timeBase;
+                    double t = (frame->best_effort_timestamp - startPts) * timeBase;
                     if (t >= offsetSeconds + segLenSeconds) { end = true; av_frame_unref(frame); break; }
 
                     // Campioni del frame che cadono nel segmento: [first, last)
