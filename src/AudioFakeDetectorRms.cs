@@ -238,7 +238,7 @@ internal partial class Program
             pixelStride = 4;
         else
             throw new NotSupportedException(
-                $"Formato pixel non gestito per showspectrumpic: {(AVPixelFormat)specFrame->format}. " +
+                $"Formato pixel non gestito per showspectrumpic: {fmt}. " +
                 "Verifica av_get_pix_fmt_name(specFrame->format) e aggiungi il caso.");
         height = specFrame->height;
         int width  = specFrame->width;
@@ -287,7 +287,7 @@ internal partial class Program
         }
         else
         {
-            byte* buffer  = (byte*)frame->extended_data[0];
+            byte* buffer  = frame->extended_data[0];
             int   total   = frame->nb_samples * channels;
             for (int i = 0; i < total; i++)
             {
