@@ -366,7 +366,7 @@ internal partial class Program
         }
     }
 
-    // ── Convolve spectral peak detection ─────────────────────────────────────
+    // ── Metriche spettrali dal profilo di luminosità ─────────────────────────
 
     internal static SpectralMetrics ComputeMetrics(double[] brightness, int height, int sampleRate)
     {
