@@ -17,7 +17,7 @@ internal partial class Program
 
     // ── Analisi spettrale + RMS dello stesso segmento ────────────────────────
 
-    internal static unsafe (SpectralMetrics, double rms) AnalyzeSpectrumAndRms(
+    internal static unsafe (SpectralMetrics metrics, double rms) AnalyzeSpectrumAndRms(
         string path, double offsetSeconds, double segLenSeconds,
         string? panFilter, string? debugBmpPath)
     {
